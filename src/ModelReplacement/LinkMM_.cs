@@ -50,9 +50,9 @@ namespace ModelReplacement
             GameObject model = Assets.MainAssetBundle.LoadAsset<GameObject>(str);
             // The controller is only added when expressions or the death sound are on, and never
             // twice, because a second one would fight the first over the same materials.
-            if ((UnityEngine.Object)model != (UnityEngine.Object)null
+            if (model != null
                 && (LinkMMExpressionSettings.Expressions || LinkMMExpressionSettings.DeathSoundEnabled)
-                && (UnityEngine.Object)model.GetComponent<LinkMMFaceController>() == (UnityEngine.Object)null)
+                && model.GetComponent<LinkMMFaceController>() == null)
             {
                 model.AddComponent<LinkMMFaceController>();
             }
@@ -62,7 +62,7 @@ namespace ModelReplacement
         protected override void OnEmoteStart(int emoteId)
         {
             LinkMMFaceController face = this.GetFace(this.replacementModel);
-            if ((UnityEngine.Object)face != (UnityEngine.Object)null)
+            if (face != null)
             {
                 face.StartEmote(emoteId);
             }
@@ -71,7 +71,7 @@ namespace ModelReplacement
         protected override void OnEmoteEnd()
         {
             LinkMMFaceController face = this.GetFace(this.replacementModel);
-            if ((UnityEngine.Object)face != (UnityEngine.Object)null)
+            if (face != null)
             {
                 face.EndEmote();
             }
@@ -83,7 +83,7 @@ namespace ModelReplacement
         /// </summary>
         protected override void OnDeath()
         {
-            if ((UnityEngine.Object)this.replacementDeadBody == (UnityEngine.Object)null)
+            if (this.replacementDeadBody == null)
                 return;
 
             // With both features off there is nothing to show or play, so no controller is added
@@ -92,7 +92,7 @@ namespace ModelReplacement
                 return;
 
             LinkMMFaceController face = this.GetFace(this.replacementDeadBody);
-            if ((UnityEngine.Object)face == (UnityEngine.Object)null)
+            if (face == null)
             {
                 face = this.replacementDeadBody.AddComponent<LinkMMFaceController>();
             }
@@ -105,10 +105,10 @@ namespace ModelReplacement
         /// </summary>
         private LinkMMFaceController GetFace(GameObject obj)
         {
-            if ((UnityEngine.Object)obj == (UnityEngine.Object)null)
+            if (obj == null)
                 return null;
             LinkMMFaceController component = obj.GetComponentInChildren<LinkMMFaceController>(true);
-            if ((UnityEngine.Object)component != (UnityEngine.Object)null && (UnityEngine.Object)component.Player == (UnityEngine.Object)null)
+            if (component != null && component.Player == null)
             {
                 component.Player = this.GetComponent<GameNetcodeStuff.PlayerControllerB>();
             }
