@@ -46,8 +46,7 @@ namespace ModelReplacement
     {
         protected override GameObject LoadAssetsAndReturnModel()
         {
-            string str = "MMCLink";
-            GameObject model = Assets.MainAssetBundle.LoadAsset<GameObject>(str);
+            GameObject model = Assets.MainAssetBundle.LoadAsset<GameObject>("MMCLink");
             // The controller is only added when expressions or the death sound are on, and never
             // twice, because a second one would fight the first over the same materials.
             if (model != null
@@ -574,8 +573,7 @@ namespace ModelReplacement
     {
         protected override GameObject LoadAssetsAndReturnModel()
         {
-            string str = "MMCLink";
-            return Assets.MainAssetBundle.LoadAsset<GameObject>(str);
+            return Assets.MainAssetBundle.LoadAsset<GameObject>("MMCLink");
         }
     }
 
