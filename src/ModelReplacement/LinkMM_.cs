@@ -29,7 +29,7 @@ namespace ModelReplacement
             enableDeathSound = config.Bind<bool>("Link", "Ativar som de morte", true, "Liga/desliga o grito do Link quando ele morre.");
             // The range keeps the scream volume between 0 and 1, the range AudioSource.volume
             // accepts.
-            deathVolume = config.Bind<float>("Link", "Volume do som de morte", 1f, new ConfigDescription("Volume do grito (0 a 1).", new AcceptableValueRange<float>(0f, 1f), new object[0]));
+            deathVolume = config.Bind<float>("Link", "Volume do som de morte", 1f, new ConfigDescription("Volume do grito (0 a 1).", new AcceptableValueRange<float>(0f, 1f)));
         }
 
         internal static bool Expressions { get { return enableExpressions.Value; } }
