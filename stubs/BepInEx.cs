@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx
@@ -23,12 +22,7 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version) { }
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
-    {
-        protected BaseUnityPlugin() { Logger = Logging.Logger.CreateLogSource(GetType().Name); }
-
-        protected ManualLogSource Logger { get; }
-    }
+    public abstract class BaseUnityPlugin : MonoBehaviour { }
 }
 
 namespace BepInEx.Configuration
