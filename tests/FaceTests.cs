@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -128,7 +129,7 @@ public class FaceTests : IDisposable
         Program.Run("suit", "Link", "wait", "6.2");
         string[] lines = log.ToString().Split('\n').Where(l => l.Contains("MM_Link_Eyes=")).ToArray();
         int blink = Array.FindIndex(lines, l => l.Contains("Eyes_Blink"));
-        float closed = float.Parse(lines[blink].Split(' ')[0]), open = float.Parse(lines[blink + 1].Split(' ')[0]);
+        float closed = float.Parse(lines[blink].Split(' ')[0], CultureInfo.InvariantCulture), open = float.Parse(lines[blink + 1].Split(' ')[0], CultureInfo.InvariantCulture);
         Assert.InRange(closed - start, 2f, 6.2f);
         Assert.Contains("Eyes_Open", lines[blink + 1]);
         Assert.InRange(open - closed, 0.11f, 0.15f);
